@@ -203,7 +203,7 @@ internal sealed class Hauptfenster : Form
     protected override void WndProc(ref Message m)
     {
         // Only with WParam non-zero does LParam point at the rectangle being calculated.
-        if (m.Msg == WM_NCCALCSIZE && m.WParam != 0)
+        if (m.Msg == WM_NCCALCSIZE && (nint)m.WParam != 0)
         {
             // A maximised window extends past the monitor by the frame width; shrinking by frame
             // plus padding keeps the content on screen.
@@ -554,7 +554,7 @@ internal sealed class Hauptfenster : Form
     }
 
     [DllImport("user32.dll")] private static extern bool ReleaseCapture();
-    [DllImport("user32.dll")] private static extern IntPtr SendMessage(IntPtr h, int msg, IntPtr w, IntPtr l);
+    [DllImport("user32.dll")] private static extern IntPtr SendMessage(IntPtr h, int msg, nint w, IntPtr l);
     [DllImport("user32.dll")] private static extern int GetSystemMetrics(int i);
     [DllImport("user32.dll")] private static extern bool IsZoomed(IntPtr h);
     [DllImport("user32.dll")] private static extern bool ShowWindow(IntPtr h, int befehl);

@@ -42,7 +42,7 @@ internal static class Verknuepfung
     {
         try
         {
-            var exe = Environment.ProcessPath ?? Application.ExecutablePath;
+            var exe = Application.ExecutablePath;
             // A program started from the temp folder is never registered, because the command
             // would point to a path that disappears.
             if (exe.StartsWith(Path.GetTempPath(), StringComparison.OrdinalIgnoreCase))
