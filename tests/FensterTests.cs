@@ -120,7 +120,7 @@ public class FensterTests
         Eintrag(Path.Combine(klassen, "zendaren.legung"), "Alt");
         using (var p = new Programm(home))
         {
-            p.Warten("antwort");
+            Beenden(p);
             Assert.Contains(">LANVEDOR-ZendaRen.ginax<", Lesen(Path.Combine(klassen, ".ginax")));
             Assert.Contains($"&quot;{Path.Combine(Programm.Ordner, "ZendaRen.exe")}&quot; &quot;%1&quot;",
                 Lesen(Path.Combine(klassen, "lanvedor-zendaren.ginax", "shell", "open", "command")));
@@ -133,9 +133,16 @@ public class FensterTests
         Eintrag(Path.Combine(home, "registry", "ClassesRoot", "anderes.programm", "shell", "open", "command"), "anderes %1");
         using (var p = new Programm(home))
         {
-            p.Warten("antwort");
+            Beenden(p);
             Assert.False(Directory.Exists(Path.Combine(home, ".mono", "registry", "CurrentUser", "software", "classes", ".ginax")));
         }
+    }
+
+    /// <summary>Mono writes its registry to disk at the latest when the program ends.</summary>
+    private static void Beenden(Programm p)
+    {
+        p.Senden("{\"a\":\"zuJetzt\"}");
+        Assert.True(p.Prozess.WaitForExit(20000));
     }
 
     /// <summary>A key with a default value, as Mono keeps it on disk.</summary>
