@@ -34,6 +34,8 @@ internal sealed class Programm : IDisposable
         };
         info.EnvironmentVariables["HOME"] = Home;
         info.EnvironmentVariables.Remove("XDG_DATA_HOME");
+        // its own temporary folder: a checkout under /tmp is still no temporary folder of the program
+        info.EnvironmentVariables["TMPDIR"] = Path.Combine(Home, "tmp");
         info.EnvironmentVariables["MONO_REGISTRY_PATH"] = Path.Combine(Home, "registry");
         info.EnvironmentVariables["ZENDAREN_SERVER"] = server;
         Prozess = Process.Start(info)!;
