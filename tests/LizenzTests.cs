@@ -1,4 +1,5 @@
 using System.IO;
+using System.Reflection;
 using Xunit;
 
 namespace ZendaRen.Tests;
@@ -105,7 +106,8 @@ public class LizenzTests
         var ordner = Programm.NeuesHome();
         using var s = new Server(ordner);
         using var p = new Programm(server: s.Adresse);
-        foreach (var (version, stand) in new[] { ("1.0.0", "aktuell"), ("0.9.5", "aktuell"), ("1.0.1", "neu") })
+        var eigene = AssemblyName.GetAssemblyName(Path.Combine(Programm.Ordner, "ZendaRen.exe")).Version.ToString();
+        foreach (var (version, stand) in new[] { (eigene, "aktuell"), ("0.9.5", "aktuell"), ("1.0.1", "neu") })
         {
             File.WriteAllText(Path.Combine(ordner, "version.json"), $"{{\"version\":\"{version}\",\"url\":\"neu.exe\"}}");
             p.Senden("{\"a\":\"update\"}");
