@@ -22,15 +22,18 @@ internal static class Verknuepfung
     private static extern void SHChangeNotify(int ereignis, int art, IntPtr a, IntPtr b);
 
     /// <summary>
-    /// True only when the ProgID has a non-empty open command, meaning double-click actually starts
-    /// something.
+    /// True only when the ProgID has a non-empty open command whose quoted program path still
+    /// exists, meaning double-click actually starts something.
     /// </summary>
     private static bool HatOeffnen(string progId)
     {
         try
         {
             using var k = Registry.ClassesRoot.OpenSubKey(progId + @"\shell\open\command");
-            return !string.IsNullOrWhiteSpace(k?.GetValue("") as string);
+            var befehl = (k?.GetValue("") as string)?.Trim();
+            // Programm verschoben oder neu installiert: der alte Pfad gilt nicht mehr
+            var programm = befehl?.StartsWith("\"") == true ? befehl.Substring(1).Split('"')[0] : null;
+            return !string.IsNullOrWhiteSpace(befehl) && (programm is null || !Path.IsPathRooted(programm) || File.Exists(programm));
         }
         catch
         {
@@ -66,7 +69,8 @@ internal static class Verknuepfung
             }
             try
             {
-                if (classes.OpenSubKey(AlteProgId) is not null)
+                using var altK = classes.OpenSubKey(AlteProgId);
+                if (altK is not null)
                 {
                     classes.DeleteSubKeyTree(AlteProgId, false);
                     geaendert = true;

@@ -136,6 +136,18 @@ public class FensterTests
             Beenden(p);
             Assert.False(Directory.Exists(Path.Combine(home, ".mono", "registry", "CurrentUser", "software", "classes", ".ginax")));
         }
+        // eine frühere Anmeldung zeigt auf ein Programm, das verschoben wurde
+        home = Programm.NeuesHome();
+        Eintrag(Path.Combine(home, "registry", "ClassesRoot", ".ginax"), "LANVEDOR-ZendaRen.ginax");
+        Eintrag(Path.Combine(home, "registry", "ClassesRoot", "lanvedor-zendaren.ginax", "shell", "open", "command"),
+            "&quot;/verschoben/ZendaRen.exe&quot; &quot;%1&quot;");
+        klassen = Path.Combine(home, ".mono", "registry", "CurrentUser", "software", "classes");
+        using (var p = new Programm(home))
+        {
+            Beenden(p);
+            Assert.Contains(Path.Combine(Programm.Ordner, "ZendaRen.exe"),
+                Lesen(Path.Combine(klassen, "lanvedor-zendaren.ginax", "shell", "open", "command")));
+        }
     }
 
     /// <summary>Mono writes its registry to disk at the latest when the program ends.</summary>
