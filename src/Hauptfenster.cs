@@ -418,7 +418,7 @@ internal sealed class Hauptfenster : Form
         catch { }
     }
 
-    private async System.Threading.Tasks.Task LizenzAktivieren(string token)
+    private async Task LizenzAktivieren(string token)
     {
         // On failure the message from Aktivieren is sent on; on success the page receives "ok".
         var (ok, meldung) = await lizenz.Aktivieren(token);
@@ -428,7 +428,7 @@ internal sealed class Hauptfenster : Form
     }
 
     /// <summary>Lizenz im Hintergrund nachprüfen und den Stand melden.</summary>
-    private async System.Threading.Tasks.Task LizenzNachpruefen()
+    private async Task LizenzNachpruefen()
     {
         // Exceptions are swallowed so a failed check leaves the earlier report standing.
         try { LizenzMelden(await lizenz.Nachpruefen()); } catch { }
@@ -441,7 +441,7 @@ internal sealed class Hauptfenster : Form
         catch { }
     }
 
-    private async System.Threading.Tasks.Task UpdateFragen()
+    private async Task UpdateFragen()
     {
         var (plan, meldung) = await Aktualisierung.Fragen();
         if (plan == null)
@@ -459,7 +459,7 @@ internal sealed class Hauptfenster : Form
         UpdateMelden(new { a = "neu", version = plan.Version, hinweis = plan.Hinweis });
     }
 
-    private async System.Threading.Tasks.Task UpdateLaden()
+    private async Task UpdateLaden()
     {
         if (updatePlan == null)
         {
@@ -478,7 +478,7 @@ internal sealed class Hauptfenster : Form
         }
         UpdateMelden(new { a = "start" });
         // Gives the page time to show the "start" state before the window closes.
-        await System.Threading.Tasks.Task.Delay(1200);
+        await Task.Delay(1200);
         // zuErlaubt bypasses the page's close prompt.
         zuErlaubt = true;
         Close();                                 // kein Rückfragefenster
@@ -628,7 +628,7 @@ internal sealed class Hauptfenster : Form
             e.Response = web.CoreWebView2.Environment.CreateWebResourceResponse(null, 404, "Not Found", "");
             return;
         }
-        var mime = System.IO.Path.GetExtension(pfad).ToLowerInvariant() switch
+        var mime = Path.GetExtension(pfad).ToLowerInvariant() switch
         {
             ".html" => "text/html; charset=utf-8",
             ".js" => "text/javascript; charset=utf-8",
