@@ -187,9 +187,9 @@ internal sealed class Hauptfenster : Form
     protected override void OnHandleCreated(EventArgs e)
     {
         base.OnHandleCreated(e);
-        int eckig = 2; // DWMWCP_ROUND
+        int ecken = 2; // DWMWCP_ROUND
         // 33 is the attribute number and 4 is the size of the int passed.
-        DwmSetWindowAttribute(Handle, 33, ref eckig, 4); // Ecken: Windows zeichnet glatte runde Ecken
+        DwmSetWindowAttribute(Handle, 33, ref ecken, 4); // Ecken: Windows zeichnet glatte runde Ecken
         var ränder = new Raender { l = 0, r = 0, o = 1, u = 0 };
         // A one-pixel top margin is enough to make DWM draw the frame shadow.
         DwmExtendFrameIntoClientArea(Handle, ref ränder); // lässt den Schatten des rahmenlosen Fensters erscheinen
@@ -267,11 +267,11 @@ internal sealed class Hauptfenster : Form
                 break;
             case "rand":
                 // Eigener Fensterrand: Größe ändern, wenn nicht gerade Vollbild
-                int htW = (int?)d?["ht"] ?? 0;
-                if (htW > 0 && WindowState != FormWindowState.Maximized)
+                int ht = (int?)d?["ht"] ?? 0;
+                if (ht > 0 && WindowState != FormWindowState.Maximized)
                 {
                     ReleaseCapture();
-                    SendMessage(Handle, WM_NCLBUTTONDOWN, htW, IntPtr.Zero);
+                    SendMessage(Handle, WM_NCLBUTTONDOWN, ht, IntPtr.Zero);
                 }
                 break;
             case "update":
@@ -293,12 +293,12 @@ internal sealed class Hauptfenster : Form
             case "link":
                 try
                 {
-                    var linkW = (string?)d?["url"] ?? "";
+                    var url = (string?)d?["url"] ?? "";
                     // Only these two prefixes open in the default browser; every other URL is
                     // ignored.
-                    if (linkW.StartsWith("https://tools.example/") || linkW.StartsWith("https://shop.example/"))
+                    if (url.StartsWith("https://tools.example/") || url.StartsWith("https://shop.example/"))
                     {
-                        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(linkW) { UseShellExecute = true });
+                        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url) { UseShellExecute = true });
                     }
                 }
                 catch { }
@@ -356,9 +356,9 @@ internal sealed class Hauptfenster : Form
             var treffer = System.Text.RegularExpressions.Regex.Match(name, @"\d{2}\.\d{2}\.\d{4}_\d{2}\.\d{2}(\.\d{2})?");
             // Characters not allowed in file names are removed from the user name; an empty result
             // falls back to "Legung".
-            var außen = string.Concat((Environment.UserName ?? "").Split(Path.GetInvalidFileNameChars())).Trim();
-            if (außen == "") { außen = "Legung"; }
-            name = außen + "-" + (treffer.Success ? treffer.Value : DateTime.Now.ToString("dd.MM.yyyy_HH.mm")) + ".ginax";
+            var benutzer = string.Concat((Environment.UserName ?? "").Split(Path.GetInvalidFileNameChars())).Trim();
+            if (benutzer == "") { benutzer = "Legung"; }
+            name = benutzer + "-" + (treffer.Success ? treffer.Value : DateTime.Now.ToString("dd.MM.yyyy_HH.mm")) + ".ginax";
         }
 
         // Das Ziel hier selbst wählen: Dialogfeld von Windows, beginnend in Eigene Dateien.

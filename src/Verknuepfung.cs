@@ -103,8 +103,8 @@ internal static class Verknuepfung
             {
                 // Read through ClassesRoot, the merged view of user and machine, so a working
                 // association from either side is respected.
-                using var haus = Registry.ClassesRoot.OpenSubKey(".ginax");
-                vorhanden = haus?.GetValue("") as string;
+                using var endung = Registry.ClassesRoot.OpenSubKey(".ginax");
+                vorhanden = endung?.GetValue("") as string;
             }
             catch { }
             // A link to another program is kept if its open command works; otherwise .ginax is
