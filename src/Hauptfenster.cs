@@ -203,7 +203,7 @@ internal sealed class Hauptfenster : Form
     protected override void WndProc(ref Message m)
     {
         // Only with WParam non-zero does LParam point at the rectangle being calculated.
-        if (m.Msg == WM_NCCALCSIZE && (nint)m.WParam != 0)
+        if (m.Msg == WM_NCCALCSIZE && m.WParam != IntPtr.Zero)
         {
             // A maximised window extends past the monitor by the frame width; shrinking by frame
             // plus padding keeps the content on screen.
@@ -593,7 +593,7 @@ internal sealed class Hauptfenster : Form
             // No .NET objects are exposed to the page; it can only talk through web messages.
             core.Settings.AreHostObjectsAllowed = false;
             core.ContextMenuRequested += MenueFiltern;
-            core.AddWebResourceRequestedFilter("https://legung.example/*", CoreWebView2WebResourceContext.All);
+            core.AddWebResourceRequestedFilter(Adresse + "*", CoreWebView2WebResourceContext.All);
             core.WebResourceRequested += Datei;
             core.WebMessageReceived += Nachricht;
             // New windows never open inside the program; https links go to the default browser,
@@ -617,8 +617,7 @@ internal sealed class Hauptfenster : Form
     private void Datei(object? s, CoreWebView2WebResourceRequestedEventArgs e)
     {
         // Only the path is used; the query and fragment are ignored.
-        var raw = new Uri(e.Request.Uri).AbsolutePath.TrimStart('/');
-        var pfad = Uri.UnescapeDataString(raw);
+        var pfad = Uri.UnescapeDataString(new Uri(e.Request.Uri).AbsolutePath.TrimStart('/'));
         if (pfad == "") { pfad = "index.html"; }
         // Everything outside "karten/" is looked up under "ui/", so "app.js" is served from
         // "ui/app.js".
